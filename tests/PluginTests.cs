@@ -78,4 +78,21 @@ public class PluginTests
         Assert.Equal(("Purple", "Pulse", 0.2f, 0f), (P.GlowColor.Value, P.GlowEffect.Value, P.GlowSpeed.Value, P.GlowIntensity.Value));
         Assert.Equal(default, Host.CrateMaterial.GetColor("_EmissionColor"));
     }
+
+    [Fact]
+    public void The_inbox_hover_text_counts_the_chests_in_sorting_range()
+    {
+        var player = Host.NewSession();
+        var inbox = player.Inbox(0f);
+        var chest = player.Chest(10f);
+        player.Chest(30f);
+        Assert.Equal("Robotic Inbox\nChests in sorting range: 1 (20 m)", inbox.GetHoverText());
+        chest.transform.position = new Vector3(25f, 0f, 0f);
+        Assert.EndsWith(": 0 (20 m)", inbox.GetHoverText());
+        chest.transform.position = new Vector3(-5f, 0f, 0f);
+        Assert.EndsWith(": 1 (20 m)", inbox.GetHoverText());
+        Assert.Equal("Wood chest", chest.GetHoverText());
+        P.ShowRangeInHover.Value = false;
+        Assert.Equal("Robotic Inbox", inbox.GetHoverText());
+    }
 }
