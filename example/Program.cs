@@ -69,7 +69,9 @@ void Play()
     {
         var piece = player.GetBuildPieces().Find(p => p.m_name == name);
         var built = piece != null ? player.PlacePiece(piece, at).GetComponent<Container>() : null;
-        System.Console.WriteLine(built != null ? $"Built {Localization.instance.Localize(name)} at {at}" : $"{name} is not in the build menu");
+        System.Console.WriteLine(built != null
+            ? $"Built {Localization.instance.Localize(name)} ({built.GetInventory().GetWidth()}x{built.GetInventory().GetHeight()} slots) at {at}"
+            : $"{name} is not in the build menu");
         return built;
     }
 

@@ -32,7 +32,7 @@ public static class ConfigSync
     private static string _rejectMessage;
     private static string _pendingHudWarning;
 
-    private static string Mine => "1.2.0";
+    private static string Mine => RoboticInboxPlugin.PluginVersion;
 
     private static string Endpoint(ZRpc rpc)
     {
@@ -118,6 +118,10 @@ public static class ConfigSync
         RoboticInboxPlugin.SyncedRadius = Mathf.Clamp(pkg.ReadSingle(), 1f, 64f);
         RoboticInboxPlugin.SyncedWidth = Mathf.Clamp(pkg.ReadInt(), 1, 8);
         RoboticInboxPlugin.SyncedHeight = Mathf.Clamp(pkg.ReadInt(), 1, 8);
+        RoboticInboxPlugin.SyncedPickupEnabled = pkg.ReadBool();
+        RoboticInboxPlugin.SyncedPickupRadius = Mathf.Clamp(pkg.ReadSingle(), 1f, 64f);
+        RoboticInboxPlugin.SyncedPickupAllow = pkg.ReadString();
+        RoboticInboxPlugin.SyncedPickupDeny = pkg.ReadString();
         RoboticInboxPlugin.ApplyInboxSize();
         Debug.Log($"RoboticInbox: using server config radius={RoboticInboxPlugin.SyncedRadius} size={RoboticInboxPlugin.SyncedWidth}x{RoboticInboxPlugin.SyncedHeight}");
     }
@@ -201,11 +205,16 @@ public static class ConfigSync
                     Debug.Log("RoboticInbox: this server does not run RoboticInbox. Sorting still works for you with your local settings; players without the mod won't see inboxes.");
                 return;
             }
-            // The write order radius, width, height must match the reads in RPC_Config.
+            // The write order radius, width, height, pickup enabled, pickup radius, allow list, deny
+            // list must match the reads in RPC_Config.
             var pkg = new ZPackage();
             pkg.Write(RoboticInboxPlugin.ScanRadius.Value);
             pkg.Write(RoboticInboxPlugin.InboxWidth.Value);
             pkg.Write(RoboticInboxPlugin.InboxHeight.Value);
+            pkg.Write(RoboticInboxPlugin.PickupEnabled.Value);
+            pkg.Write(RoboticInboxPlugin.PickupRadius.Value);
+            pkg.Write(RoboticInboxPlugin.PickupAllowList.Value);
+            pkg.Write(RoboticInboxPlugin.PickupDenyList.Value);
             rpc.Invoke(RpcName, pkg);
         }
     }
@@ -247,6 +256,9 @@ public static class ConfigSync
             // ends.
             RoboticInboxPlugin.SyncedRadius = null;
             RoboticInboxPlugin.SyncedWidth = RoboticInboxPlugin.SyncedHeight = null;
+            RoboticInboxPlugin.SyncedPickupEnabled = null;
+            RoboticInboxPlugin.SyncedPickupRadius = null;
+            RoboticInboxPlugin.SyncedPickupAllow = RoboticInboxPlugin.SyncedPickupDeny = null;
             RoboticInboxPlugin.ApplyInboxSize();
             PeerVersions.Clear();
             PendingKicks.Clear();
