@@ -59,7 +59,6 @@ public class ZDO
     /// <summary>Goes up with every write of data.</summary>
     public uint DataRevision { get; private set; }
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZNet.GetUID();
     public void Set(int hash, bool value) => Write(hash, value);
@@ -173,12 +172,10 @@ public class ZNetScene : MonoBehaviour
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
     private readonly int m_width, m_height;
 
     public Inventory(string name, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -367,7 +364,7 @@ public class ItemDrop : MonoBehaviour
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, Furniture }
+    public enum PieceCategory { Misc, Furniture }
 
     public string m_name = "";
     public string m_description = "";

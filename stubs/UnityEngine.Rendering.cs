@@ -72,7 +72,6 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => m_values[property] = value;
         public Texture GetTexture(string property) => m_values.TryGetValue(property, out var v) ? v as Texture : null;
         public Color GetColor(string property) => m_values.TryGetValue(property, out var v) ? (Color)v : default;
-        public float GetFloat(string property) => m_values.TryGetValue(property, out var v) ? (float)v : 0f;
     }
 
     public class Texture : Object

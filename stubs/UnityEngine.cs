@@ -23,7 +23,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => Alive(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         /// <summary>Copies a hierarchy with its components' field values; references that lead inside
         /// the copied hierarchy point at the copies, and serializable data such as ItemData is copied.</summary>
@@ -84,7 +83,7 @@ namespace UnityEngine
             }
             var type = value.GetType();
             // Only the game's own serializable data is copied; other values are shared.
-            if (type.Assembly != typeof(Object).Assembly || (type.Attributes & TypeAttributes.Serializable) == 0 || type.IsEnum) return value;
+            if (type.Assembly != typeof(Object).Assembly || !type.IsDefined(typeof(SerializableAttribute), false)) return value;
             var data = type.IsValueType ? value : MemberwiseCloneMethod.Invoke(value, null);
             CopyFields(data, type, map);
             return data;
@@ -138,7 +137,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)m_components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 

@@ -163,7 +163,6 @@ public class ZNetPeer
 {
     public readonly ZSocket m_socket;
     public readonly ZRpc m_rpc;
-    public long m_uid;
 
     public ZNetPeer(ZSocket socket)
     {
@@ -282,7 +281,6 @@ public class ZNet : MonoBehaviour
             Debug.Log("ZNet: connected to the server");
             return;
         }
-        GetPeer(rpc).m_uid = uid;
         Debug.Log($"ZNet: peer {uid} joined from {rpc.GetSocket().GetEndPointString()}");
         rpc.Invoke("PeerInfo", PeerInfo());
     }
