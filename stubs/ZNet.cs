@@ -135,7 +135,6 @@ public class ZRpc
             switch (p)
             {
                 case int i: pkg.Write(i); break;
-                case long l: pkg.Write(l); break;
                 case float f: pkg.Write(f); break;
                 case bool b: pkg.Write(b); break;
                 case string s: pkg.Write(s); break;
@@ -155,7 +154,7 @@ public class ZRpc
     }
 
     private static object Read(ZPackage pkg, Type type) =>
-        type == typeof(int) ? pkg.ReadInt() : type == typeof(long) ? pkg.ReadLong() : type == typeof(float) ? pkg.ReadSingle() :
+        type == typeof(int) ? pkg.ReadInt() : type == typeof(float) ? pkg.ReadSingle() :
         type == typeof(bool) ? pkg.ReadBool() : type == typeof(string) ? pkg.ReadString() : pkg.ReadPackage();
 }
 
