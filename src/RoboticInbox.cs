@@ -393,8 +393,8 @@ namespace RenlaBex.RoboticInbox
                 // swept as a real inbox.
                 var go = UnityEngine.Object.Instantiate(wooden, _prefabHolder.transform, false);
                 // IsInbox matches placed instances by this name prefix, and the hash registered
-                // below is built from the same string. Keep all three in step.
-                go.name = "RoboticInbox";
+                // below is built from the same name.
+                go.name = PrefabName;
 
                 var piece = go.GetComponent<Piece>();
                 piece.m_name = "Robotic Inbox";
@@ -432,7 +432,7 @@ namespace RenlaBex.RoboticInbox
             // reaches the cached prefab on each registration.
             ApplyInboxSize();
 
-            var hash = "RoboticInbox".GetStableHashCode();
+            var hash = PrefabName.GetStableHashCode();
             var namedPrefabs = AccessTools.FieldRefAccess<ZNetScene, Dictionary<int, GameObject>>("m_namedPrefabs")(zns);
             // The guard prevents a second registration into the same scene; Dictionary.Add would
             // throw on a duplicate key.
@@ -513,7 +513,7 @@ namespace RenlaBex.RoboticInbox
         /// inboxes.
         /// </summary>
         internal static bool IsInbox(Container c)
-            => c != null && c.name.StartsWith("RoboticInbox", StringComparison.Ordinal);
+            => c != null && c.name.StartsWith(PrefabName, StringComparison.Ordinal);
 
         /// <summary>
         /// Counts the chests the local player can access within sorting range of the inbox.
