@@ -104,8 +104,8 @@ namespace RenlaBex.RoboticInbox
         }
 
         /// <summary>Returns the number of items moved this sweep.</summary>
-        internal static int Sweep(System.Func<Container, bool> isInbox,
-                                  System.Func<Container, bool> canWrite)
+        internal static int Sweep(Func<Container, bool> isInbox,
+                                  Func<Container, bool> canWrite)
         {
             if (ZNetScene.instance == null) return 0;
 
@@ -569,8 +569,7 @@ namespace RenlaBex.RoboticInbox
 
             Containers.RemoveAll(c => c == null);
 
-            var scanRadius = Radius;
-            var rangeSqr = scanRadius * scanRadius;
+            var rangeSqr = Radius * Radius;
             var playerID = player.GetPlayerID();
 
             foreach (var inboxContainer in Containers)
@@ -628,14 +627,14 @@ namespace RenlaBex.RoboticInbox
 
                         // Count by item name instead of trusting the return value.
                         var name = item.m_shared.m_name;
-                        var beforePreAdd = dest.CountItems(name);
+                        var beforeCount = dest.CountItems(name);
                         var movingItem = item.Clone();
                         movingItem.m_stack = moveAmt;
                         dest.AddItem(movingItem);
                         // Overwrite moveAmt with what really arrived, because AddItem can place
                         // less than asked. Removing from the inbox is then based only on what
                         // arrived.
-                        moveAmt = dest.CountItems(name) - beforePreAdd;
+                        moveAmt = dest.CountItems(name) - beforeCount;
 
                         if (moveAmt > 0)
                         {
